@@ -524,10 +524,12 @@ namespace SMLoggerFree.ViewModels
       try
       {
         XmlSerializer serializer = new XmlSerializer(typeof(List<ModBusParameter>));
-        FileStream stream = new FileStream(AppDomain.CurrentDomain.BaseDirectory + "\\basic_config.xml", FileMode.Open);
-        // Default parameters come from basic_config.xml beside the executable. Any failure leaves
-        // the new device with an empty parameter list.
+        FileStream stream = new FileStream(SMLoggerFree.Data.Settings.Instance.DefaultParametersPath, FileMode.Open);
+        // Default parameters come from the file chosen in the menu, basic_config.xml beside the
+        // executable until one is chosen. Any failure leaves the new device with an empty parameter
+        // list.
         parameters = (List<ModBusParameter>)serializer.Deserialize(stream);
+        stream.Close();
       }
       catch (Exception)
       {
