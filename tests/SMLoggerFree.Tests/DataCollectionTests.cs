@@ -66,7 +66,7 @@ namespace SMLoggerFree.Tests
       Assert.True(meter.isConnected && sensor.isConnected);
 
       first.Registers[10] = 501;
-      PortPair.WaitFor(() => meter.parameters[0].stringValue == "501" && File.Exists(LogPath(sensor)) && File.ReadAllLines(LogPath(meter)).Length > 2);
+      PortPair.WaitFor(() => meter.parameters[0].stringValue == "501" && File.Exists(LogPath(sensor)) && File.Exists(LogPath(meter)) && File.ReadAllLines(LogPath(meter)).Length > 2);
       meter.disconnect(true);
       sensor.disconnect(true);
       collection.stopAllConnections();
@@ -99,18 +99,20 @@ namespace SMLoggerFree.Tests
       using PortPair pair = new PortPair();
       SerialLine line = new SerialLine(pair.DeviceSide, new ModbusSlave(1));
       ModBusDevice device = NewDevice("Молчит", 1, pair.ProgramSide, new ModBusParameter { name = "U" });
-      List<ModBusDeviceConnectionStatuses> statuses = new List<ModBusDeviceConnectionStatuses>();
-      int errors = 0;
       Assert.True(device.Connect(ModBusDevicesCollection.getInstance(), new CommonConfig()));
-      device.PropertyChanged += (sender, e) => { if (e.PropertyName == "connectionStatus") statuses.Add(device.connectionStatus); };
+      int errors = 0;
       device.LastErrorChanged += (sender, e) => errors++;
 
+      line.Dispose();
+      PortPair.WaitFor(() => device.connectionStatus == ModBusDeviceConnectionStatuses.Connecting);
+      line = new SerialLine(pair.DeviceSide, new ModbusSlave(1));
+      PortPair.WaitFor(() => device.isConnected);
+      errors = 0;
       line.Dispose();
       PortPair.WaitFor(() => device.connectionStatus == ModBusDeviceConnectionStatuses.Disconnected);
       ModBusDevicesCollection.getInstance().stopAllConnections();
       File.Delete(LogPath(device));
       Assert.Equal(3, errors);
-      Assert.Equal(ModBusDeviceConnectionStatuses.Connecting, statuses.Distinct().First());
     }
 
     [Fact]
