@@ -96,10 +96,8 @@ namespace OxyPlot.Wpf
   public class Series : PlotElement
   {
     public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(Series), new PropertyMetadata(null, OnItemsSourceChanged));
-    public static readonly DependencyProperty TitleProperty = DependencyProperty.Register("Title", typeof(string), typeof(Series));
     public static readonly DependencyProperty ColorProperty = DependencyProperty.Register("Color", typeof(Color), typeof(Series), new PropertyMetadata(Colors.Blue));
     public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
-    public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
     public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
 
     // A live collection redraws the plot whenever points are added or removed.
@@ -128,9 +126,7 @@ namespace OxyPlot.Wpf
 
   public class Axis : PlotElement
   {
-    public static readonly DependencyProperty PositionProperty = DependencyProperty.Register("Position", typeof(OxyPlot.Axes.AxisPosition), typeof(Axis));
     public static readonly DependencyProperty MajorGridlineThicknessProperty = DependencyProperty.Register("MajorGridlineThickness", typeof(double), typeof(Axis), new PropertyMetadata(0.0));
-    public OxyPlot.Axes.AxisPosition Position { get => (OxyPlot.Axes.AxisPosition)GetValue(PositionProperty); set => SetValue(PositionProperty, value); }
     public double MajorGridlineThickness { get => (double)GetValue(MajorGridlineThicknessProperty); set => SetValue(MajorGridlineThicknessProperty, value); }
   }
 
