@@ -36,7 +36,7 @@ namespace SMLoggerFree.Tests
       return new[] { (ushort)(bits >> 16), (ushort)bits };
     }
 
-    private static string LogPath(ModBusDevice device)
+    public static string LogPath(ModBusDevice device)
     {
       return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, device.logFileName + "_" + DateTime.Now.ToString("dd.MM.yyyy") + ".csv");
     }

@@ -50,7 +50,7 @@ namespace SMLoggerFree.Tests
       foreach (ModBusDevice device in devices)
       {
         device.disconnect(true);
-        File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, device.logFileName + "_" + DateTime.Now.ToString("dd.MM.yyyy") + ".csv"));
+        File.Delete(DataCollectionTests.LogPath(device));
       }
       ModBusDevicesCollection.getInstance().stopAllConnections();
     }

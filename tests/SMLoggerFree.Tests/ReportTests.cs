@@ -21,7 +21,7 @@ namespace SMLoggerFree.Tests
     {
       device.disconnect(true);
       ModBusDevicesCollection.getInstance().stopAllConnections();
-      File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, device.logFileName + "_" + DateTime.Now.ToString("dd.MM.yyyy") + ".csv"));
+      File.Delete(DataCollectionTests.LogPath(device));
     }
 
     [Fact]
