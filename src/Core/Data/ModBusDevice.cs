@@ -169,7 +169,10 @@ namespace SMLoggerFree.Data
         }
         errors = 0;
         wait = updateInterval;
-        connectionStatus = ModBusDeviceConnectionStatuses.Connected;
+        if (!isConnected)
+        {
+          connectionStatus = ModBusDeviceConnectionStatuses.Connected;
+        }
         if (SendToTemoteServer)
         {
           SendValues();
