@@ -83,6 +83,28 @@ namespace SMLoggerFree.Tests
     }
 
     [Fact]
+    public void RowsAddedToADayLogFollowItsHeader()
+    {
+      using PortPair pair = new PortPair();
+      ModbusSlave slave = new ModbusSlave(1);
+      slave.Registers[10] = 231;
+      slave.Registers[11] = 5;
+      using SerialLine line = new SerialLine(pair.DeviceSide, slave);
+      ModBusDevice device = NewDevice("Счетчик", 1, pair.ProgramSide,
+        new ModBusParameter { name = "Напряжение", address = 10 },
+        new ModBusParameter { name = "Ток", address = 11 });
+      File.WriteAllText(LogPath(device), "date/time;Ток;Напряжение\r\n");
+
+      Assert.True(device.Connect(ModBusDevicesCollection.getInstance(), new CommonConfig()));
+      PortPair.WaitFor(() => File.ReadAllLines(LogPath(device)).Length > 1);
+      ModBusDevicesCollection.getInstance().stopAllConnections();
+      string[] log = File.ReadAllLines(LogPath(device));
+      File.Delete(LogPath(device));
+      Assert.Equal("date/time;Ток;Напряжение", log[0]);
+      Assert.Equal(new[] { "5", "231" }, log[1].Split(';').Skip(1));
+    }
+
+    [Fact]
     public void ConnectToMissingPortFails()
     {
       ModBusDevice device = NewDevice("Нет порта", 1, "/dev/no-such-port", new ModBusParameter { name = "U" });

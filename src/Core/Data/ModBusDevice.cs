@@ -201,13 +201,15 @@ namespace SMLoggerFree.Data
       DateTime now = DateTime.Now;
       string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, logFileName + "_" + now.ToString("dd.MM.yyyy") + ".csv");
       bool isNewFile = !File.Exists(path);
+      // A row added to an earlier file follows that file's header, whatever the order of parameters now.
+      string[] columns = isNewFile ? parameters.Select(x => x.name).ToArray() : File.ReadLines(path, Encoding.Default).First().Split(';').Skip(1).ToArray();
       using (StreamWriter writer = new StreamWriter(path, true, Encoding.Default))
       {
         if (isNewFile)
         {
-          writer.WriteLine("date/time;" + string.Join(";", parameters.Select(x => x.name)));
+          writer.WriteLine("date/time;" + string.Join(";", columns));
         }
-        writer.WriteLine(now.ToString("dd.MM.yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) + ";" + string.Join(";", parameters.Select(x => x.stringValue)));
+        writer.WriteLine(now.ToString("dd.MM.yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) + ";" + string.Join(";", columns.Select(name => parameters.FirstOrDefault(x => x.name == name)?.stringValue)));
       }
     }
 
