@@ -104,6 +104,7 @@ namespace SMLoggerFree.ViewModels
 
     private string _selectedDeltaMeasure = "5 сек";
     private bool isTraceActive = false;
+    private int traceNumber = 0;
 
     private double _axisMaxFile = 100;
     public double AxisMaxFile
@@ -339,11 +340,10 @@ namespace SMLoggerFree.ViewModels
       {
         inc++;
         oldIndex -= paramsCount;
-        newIndex = newIndex - paramsCount - inc;
-        // The recursive call's result is discarded, so the value returned is the one adjusted at
-        // this level. For example, with paramsCount = 4, oldIndex = 6, newIndex = 7 and inc = 1,
-        // the result is 7 − 4 − 2 = 1.
-        GetIndex(newIndex, paramsCount, oldIndex, inc);
+        newIndex = newIndex - paramsCount - 1;
+        // Each level takes off one device's header and parameters. For example, with
+        // paramsCount = 4, oldIndex = 6, newIndex = 7 and inc = 1, the result is 7 − 4 − 1 − 1 = 1.
+        newIndex = GetIndex(newIndex, paramsCount, oldIndex, inc);
       }
       else
       {
@@ -524,12 +524,13 @@ namespace SMLoggerFree.ViewModels
       try
       {
         XmlSerializer serializer = new XmlSerializer(typeof(List<ModBusParameter>));
-        FileStream stream = new FileStream(SMLoggerFree.Data.Settings.Instance.DefaultParametersPath, FileMode.Open);
-        // Default parameters come from the file chosen in the menu, basic_config.xml beside the
-        // executable until one is chosen. Any failure leaves the new device with an empty parameter
-        // list.
-        parameters = (List<ModBusParameter>)serializer.Deserialize(stream);
-        stream.Close();
+        using (FileStream stream = new FileStream(SMLoggerFree.Data.Settings.Instance.DefaultParametersPath, FileMode.Open))
+        {
+          // Default parameters come from the file chosen in the menu, basic_config.xml beside the
+          // executable until one is chosen. Any failure leaves the new device with an empty
+          // parameter list.
+          parameters = (List<ModBusParameter>)serializer.Deserialize(stream);
+        }
       }
       catch (Exception)
       {
@@ -578,13 +579,13 @@ namespace SMLoggerFree.ViewModels
       }
     }
 
-    private void EditParameters()
+    private async void EditParameters()
     {
       // Collection is stopped before parameters are edited, so polling never runs against a list
       // being replaced.
       if (isDataCollecting)
       {
-        mnuStartStopCollectData_Click();
+        await mnuStartStopCollectData_Click();
       }
       try
       {
@@ -719,11 +720,11 @@ namespace SMLoggerFree.ViewModels
       }
     }
 
-    public void OpenFile()
+    public async void OpenFile()
     {
       if (isDataCollecting)
       {
-        mnuStartStopCollectData_Click();
+        await mnuStartStopCollectData_Click();
       }
       try
       {
@@ -751,17 +752,19 @@ namespace SMLoggerFree.ViewModels
       try
       {
         XmlSerializer serializer = new XmlSerializer(typeof(List<ModBusDevice>));
-        FileStream stream = new FileStream(filePath, FileMode.Open);
-        // The device list is cleared only after the file has opened. A missing file therefore
-        // keeps the current devices, but a deserialization failure leaves the list empty.
-        DeviceCollection.devices.Clear();
-        foreach (ModBusDevice device in (List<ModBusDevice>)serializer.Deserialize(stream))
+        using (FileStream stream = new FileStream(filePath, FileMode.Open))
         {
-          DeviceCollection.devices.Add(device);
+          // The device list is cleared only after the file has been read. A missing or malformed
+          // file therefore keeps the current devices.
+          List<ModBusDevice> devices = (List<ModBusDevice>)serializer.Deserialize(stream);
+          DeviceCollection.devices.Clear();
+          foreach (ModBusDevice device in devices)
+          {
+            DeviceCollection.devices.Add(device);
+          }
         }
         // The path is remembered only after a successful load. SaveFile later writes back to it.
         SMLoggerFree.Data.Settings.Instance.lastFileName = filePath;
-        stream.Close();
       }
       catch (Exception)
       {
@@ -905,7 +908,7 @@ namespace SMLoggerFree.ViewModels
       return true;
     }
 
-    private async void mnuStartStopCollectData_Click()
+    private async Task mnuStartStopCollectData_Click()
     {
       // The whole start/stop sequence runs off the UI thread. Work that touches bound collections
       // is marshalled back through the dispatcher by the helpers it calls.
@@ -1456,36 +1459,35 @@ namespace SMLoggerFree.ViewModels
              Ключ - это номер параметра по которому проводить отрисовку
              Значение - это набор данных для отрисовки
           */
-          Dictionary<int, List<DataPoint>> points = new Dictionary<int, List<DataPoint>>();
+          List<(int Key, List<DataPoint> Value)> points = new List<(int Key, List<DataPoint> Value)>();
           
           List<MeasureModel> measurements = new List<MeasureModel>();
           List<DataPoint> P1 = new List<DataPoint>();
           List<DataPoint> P2 = new List<DataPoint>();
           List<DataPoint> P3 = new List<DataPoint>();
 
-          // The two-entry dictionary is used when the second and third selections both resolved to
-          // column 0. That avoids a duplicate-key exception from the initializer. The else-if
-          // repeats the same condition, so it never adds a case. When parameterIndex also equals
-          // one of the other indices, the three-entry initializer throws and the error box is
-          // shown.
+          // The two-entry list is used when the second and third selections both resolved to
+          // column 0. The else-if repeats the same condition, so it never adds a case. A column
+          // chosen in two slots, or two empty slots, still give one entry each, so every slot keeps
+          // its own series.
           if (parameterIndexSecond == parameterIndexThird && parameterIndexSecond == 0)
-            points = new Dictionary<int, List<DataPoint>>
+            points = new List<(int Key, List<DataPoint> Value)>
             {
-              { parameterIndex, P1 },
-              { parameterIndexThird, P3 },
+              (parameterIndex, P1),
+              (parameterIndexThird, P3),
             };
           else if (parameterIndexSecond == parameterIndexThird && parameterIndexThird == 0)
-            points = new Dictionary<int, List<DataPoint>>
+            points = new List<(int Key, List<DataPoint> Value)>
             {
-              { parameterIndex, P1 },
-              { parameterIndexThird, P3 },
+              (parameterIndex, P1),
+              (parameterIndexThird, P3),
             };
           else
-            points = new Dictionary<int, List<DataPoint>>
+            points = new List<(int Key, List<DataPoint> Value)>
             {
-              { parameterIndex, P1 },
-              { parameterIndexSecond, P2 },
-              { parameterIndexThird, P3 },
+              (parameterIndex, P1),
+              (parameterIndexSecond, P2),
+              (parameterIndexThird, P3),
             };
           
           foreach (var item in points)
@@ -1532,8 +1534,8 @@ namespace SMLoggerFree.ViewModels
               }
             }
           }
-          // The dictionary's enumeration order is relied on downstream: the first entry is shown
-          // as the first series, the second as the second, and so on.
+          // The list's order is relied on downstream: the first entry is shown as the first series,
+          // the second as the second, and so on.
           TraceDataFromFileNew(measurements, points);
         }
         catch (Exception)
@@ -1584,33 +1586,32 @@ namespace SMLoggerFree.ViewModels
              Ключ - это номер параметра по которому проводить отрисовку
              Значение - это набор данных для отрисовки
           */
-          Dictionary<int, List<DataPoint>> points = new Dictionary<int, List<DataPoint>>();
+          List<(int Key, List<DataPoint> Value)> points = new List<(int Key, List<DataPoint> Value)>();
           
           List<MeasureModel> measurements = new List<MeasureModel>();
           List<DataPoint> P1 = new List<DataPoint>();
           List<DataPoint> P2 = new List<DataPoint>();
           List<DataPoint> P3 = new List<DataPoint>();
 
-          // These are the same duplicate-key guards as for the first file. A collision between
-          // parameterIndex and another index still throws and ends in the error message box.
+          // These are the same branches as for the first file.
           if (parameterIndexSecond == parameterIndexThird && parameterIndexSecond == 0)
-            points = new Dictionary<int, List<DataPoint>>
+            points = new List<(int Key, List<DataPoint> Value)>
             {
-              { parameterIndex, P1 },
-              { parameterIndexThird, P3 },
+              (parameterIndex, P1),
+              (parameterIndexThird, P3),
             };
           else if (parameterIndexSecond == parameterIndexThird && parameterIndexThird == 0)
-            points = new Dictionary<int, List<DataPoint>>
+            points = new List<(int Key, List<DataPoint> Value)>
             {
-              { parameterIndex, P1 },
-              { parameterIndexThird, P3 },
+              (parameterIndex, P1),
+              (parameterIndexThird, P3),
             };
           else
-            points = new Dictionary<int, List<DataPoint>>
+            points = new List<(int Key, List<DataPoint> Value)>
             {
-              { parameterIndex, P1 },
-              { parameterIndexSecond, P2 },
-              { parameterIndexThird, P3 },
+              (parameterIndex, P1),
+              (parameterIndexSecond, P2),
+              (parameterIndexThird, P3),
             };
 
           foreach (var item in points)
@@ -1766,7 +1767,7 @@ namespace SMLoggerFree.ViewModels
       }
     }
 
-    public void TraceDataFromFileNew(List<MeasureModel> data, Dictionary<int, List<DataPoint>> points)
+    public void TraceDataFromFileNew(List<MeasureModel> data, List<(int Key, List<DataPoint> Value)> points)
     {
       // All three series are reset first, so a series that is empty in this load does not keep the
       // data from a previous plot.
@@ -1774,42 +1775,42 @@ namespace SMLoggerFree.ViewModels
       DataPointsSecond = Enumerable.Empty<DataPoint>();
       DataPointsThird = Enumerable.Empty<DataPoint>();
 
-      // This reads the first point of the first series before checking Count. If that series is
-      // empty, this throws an ArgumentOutOfRangeException before any series is assigned.
-      MinValueForFile = points.Values.ElementAt(0)[0];
+      // The first point of the first series is read only when that series has one.
+      if (points[0].Value.Count != 0)
+        MinValueForFile = points[0].Value[0];
       
-      if (points.Values.ElementAt(0).Count != 0)
-          DataPoints = points.Values.ElementAt(0);
-      // ElementAt(1) always exists, because every points dictionary built by the callers has at
-      // least two entries.
-      if (points.Values.ElementAt(1).Count != 0)
-          DataPointsSecond = points.Values.ElementAt(1);
+      if (points[0].Value.Count != 0)
+          DataPoints = points[0].Value;
+      // points[1] always exists, because every points list built by the callers has at least two
+      // entries.
+      if (points[1].Value.Count != 0)
+          DataPointsSecond = points[1].Value;
 
       // Only the three-entry layout supplies a third series. With two entries, DataPointsThird
       // stays empty from the reset above.
-      if (points.Values.Count == 3)
-        if (points.Values.ElementAt(2).Count != 0)
-          DataPointsThird = points.Values.ElementAt(2);
+      if (points.Count == 3)
+        if (points[2].Value.Count != 0)
+          DataPointsThird = points[2].Value;
         
     }
-    public void TraceDataFromFileNewSecond(List<MeasureModel> data, Dictionary<int, List<DataPoint>> points)
+    public void TraceDataFromFileNewSecond(List<MeasureModel> data, List<(int Key, List<DataPoint> Value)> points)
     {
       DataPointsFour = Enumerable.Empty<DataPoint>();
       DataPointsFive = Enumerable.Empty<DataPoint>();
       DataPointsSix = Enumerable.Empty<DataPoint>();
 
-      // This has the same order dependency and the same failure on an empty first series as the
-      // primary chart's loader.
-      MinValueForFileSecond = points.Values.ElementAt(0)[0];
+      // This has the same order dependency as the primary chart's loader.
+      if (points[0].Value.Count != 0)
+        MinValueForFileSecond = points[0].Value[0];
       
-      if (points.Values.ElementAt(0).Count != 0)
-          DataPointsFour = points.Values.ElementAt(0);
-      if (points.Values.ElementAt(1).Count != 0)
-          DataPointsFive = points.Values.ElementAt(1);
+      if (points[0].Value.Count != 0)
+          DataPointsFour = points[0].Value;
+      if (points[1].Value.Count != 0)
+          DataPointsFive = points[1].Value;
 
-      if (points.Values.Count == 3)
-        if (points.Values.ElementAt(2).Count != 0)
-          DataPointsSix = points.Values.ElementAt(2);
+      if (points.Count == 3)
+        if (points[2].Value.Count != 0)
+          DataPointsSix = points[2].Value;
         
     }
     #endregion
@@ -2038,6 +2039,8 @@ namespace SMLoggerFree.ViewModels
 
         await Task.Run(() =>
         {
+          // Each start takes a new number, so an older loop ends when it wakes from its sleep.
+          int number = Interlocked.Increment(ref traceNumber);
           /// Проверка что уже запущен трансляция и перезапуск
           if (IsTraceActive)
           {
@@ -2047,7 +2050,7 @@ namespace SMLoggerFree.ViewModels
             IsChartCollectingRequired = true;
           }
 
-          while (IsChartCollectingRequired)
+          while (IsChartCollectingRequired && number == traceNumber)
           {
             IsTraceActive = true;
             DateTime time = DateTime.Now;
@@ -2136,10 +2139,11 @@ namespace SMLoggerFree.ViewModels
       Application.Current.Dispatcher.Invoke(() =>
       {
         DeviceParameters.Clear();
-        // If no device has the selected name, FirstOrDefault returns null and the loop below
-        // throws on the UI thread.
+        // If no device has the selected name, the list stays empty.
         var tmpDevice = DeviceCollection.devices.FirstOrDefault(x => x.name == SelectedDevice);
 
+        if (tmpDevice == null)
+          return;
         foreach (var item in tmpDevice.parameters)
         {
           if (!DeviceParameters.Contains(item.name))
@@ -2212,13 +2216,11 @@ namespace SMLoggerFree.ViewModels
       {
         try
         {
-          string portName = "";
           ObservableCollection<string> _ports = new ObservableCollection<string>(ComPortCommunication.getPorts());
 
           foreach (ModBusDevice item in DeviceCollection.devices)
           {
-            // portName is not reset between devices. A device whose own port has vanished
-            // therefore takes the last matching port found for an earlier device.
+            string portName = "";
             if (_ports.Contains(item.comPortName))
             {
               portName = item.comPortName;
@@ -2235,8 +2237,8 @@ namespace SMLoggerFree.ViewModels
             }
             else
             {
-              // If no device's saved port is present, the device falls back to the first detected
-              // port. With no ports at all this throws, and the catch reports the refresh error.
+              // If the device's saved port is not present, the device falls back to the first
+              // detected port. With no ports at all this throws, and the catch reports the refresh error.
               item.comPortName = item.activeComPorts[0];
             }
             item.SelectedPortIndex = 1;
