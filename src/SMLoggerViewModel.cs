@@ -1424,26 +1424,24 @@ namespace SMLoggerFree.ViewModels
         {
           using (StreamReader r = new StreamReader(DataSetFileName, Encoding.Default))
           {
-            int parametersInFile = 0;
             // An empty file makes ReadLine return null, so Split throws and the outer catch shows
             // the error box.
-            string[] tmpSplish = r.ReadLine().Split(';');
-            parametersInFile = tmpSplish.Length;
+            string[] header = r.ReadLine().Split(';');
             
-            for (int i = 0; i < tmpSplish.Length; i++)
+            for (int i = 0; i < header.Length; i++)
             {
               // The last header column whose text equals the selection wins. If nothing matches,
               // the index stays 0, which the plotting loop treats as "nothing selected".
-              if (SelectedParameterForFileTracing == tmpSplish[i] && SelectedParameterForFileTracing != null)
+              if (SelectedParameterForFileTracing == header[i] && SelectedParameterForFileTracing != null)
               {
                 parameterIndex = i;
               }
 
-              if (SelectedParameterForFileTracing1 == tmpSplish[i] && SelectedParameterForFileTracing1 != null)
+              if (SelectedParameterForFileTracing1 == header[i] && SelectedParameterForFileTracing1 != null)
               {
                 parameterIndexSecond = i;
               }
-              if (SelectedParameterForFileTracing2 == tmpSplish[i] && SelectedParameterForFileTracing2 != null)
+              if (SelectedParameterForFileTracing2 == header[i] && SelectedParameterForFileTracing2 != null)
               {
                 parameterIndexThird = i;
               }
@@ -1497,12 +1495,12 @@ namespace SMLoggerFree.ViewModels
             // plottable value, so such a series is left empty.
             if (item.Key != 0)
             {
-              foreach (string testval in lines)
+              foreach (string line in lines)
               {
-                string[] tmpSplish = testval.Split(';');
+                string[] values = line.Split(';');
                 try
                 {
-                  item.Value.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.ParseExact(tmpSplish[0], "dd.MM.yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)), Convert.ToDouble(tmpSplish[item.Key])));
+                  item.Value.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.ParseExact(values[0], "dd.MM.yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)), Convert.ToDouble(values[item.Key])));
                   validIndex++;
                 }
                 catch (Exception)
@@ -1510,24 +1508,23 @@ namespace SMLoggerFree.ViewModels
                   // A row that failed the full-precision parse is retried as minute-resolution
                   // "dd.MM.yyyy HH:mm". If this second parse also fails, the exception escapes the
                   // loop and the whole plot is abandoned with the error message box.
-                  double timeDifferent = DateTimeAxis.ToDouble(DateTime.ParseExact(tmpSplish[0], "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
+                  double time = DateTimeAxis.ToDouble(DateTime.ParseExact(values[0], "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                   // validIndex counts the points accepted for this series, so validIndex - 1 is
                   // always the index of the last point added.
                   if (validIndex != 0)
                   {
-                    DataPoint tmp = item.Value[validIndex - 1];
                     // Minute-resolution points are kept only if they are strictly later than the
                     // last accepted point. For example, a row at 10:05 after a point at
                     // 10:05:30.250 is dropped, so X stays increasing for the series.
-                    if (timeDifferent != item.Value[validIndex - 1].X && timeDifferent > item.Value[validIndex - 1].X)
+                    if (time != item.Value[validIndex - 1].X && time > item.Value[validIndex - 1].X)
                     {
-                      item.Value.Add(new DataPoint(timeDifferent, Convert.ToDouble(tmpSplish[item.Key])));
+                      item.Value.Add(new DataPoint(time, Convert.ToDouble(values[item.Key])));
                       validIndex++;
                     }
                   }
                   else
                   {
-                    item.Value.Add(new DataPoint(timeDifferent, Convert.ToDouble(tmpSplish[item.Key])));
+                    item.Value.Add(new DataPoint(time, Convert.ToDouble(values[item.Key])));
                     validIndex++;
                   }
                 }
@@ -1557,22 +1554,20 @@ namespace SMLoggerFree.ViewModels
         {
           using (StreamReader r = new StreamReader(DataSetFileNameSecond, Encoding.Default))
           {
-            int parametersInFile = 0;
-            string[] tmpSplish = r.ReadLine().Split(';');
-            parametersInFile = tmpSplish.Length;
+            string[] header = r.ReadLine().Split(';');
             
-            for (int i = 0; i < tmpSplish.Length; i++)
+            for (int i = 0; i < header.Length; i++)
             {
-              if (SelectedParameterForFileTracing3 == tmpSplish[i] && SelectedParameterForFileTracing3 != null)
+              if (SelectedParameterForFileTracing3 == header[i] && SelectedParameterForFileTracing3 != null)
               {
                 parameterIndex = i;
               }
 
-              if (SelectedParameterForFileTracing4 == tmpSplish[i] && SelectedParameterForFileTracing4 != null)
+              if (SelectedParameterForFileTracing4 == header[i] && SelectedParameterForFileTracing4 != null)
               {
                 parameterIndexSecond = i;
               }
-              if (SelectedParameterForFileTracing5 == tmpSplish[i] && SelectedParameterForFileTracing5 != null)
+              if (SelectedParameterForFileTracing5 == header[i] && SelectedParameterForFileTracing5 != null)
               {
                 parameterIndexThird = i;
               }
@@ -1619,31 +1614,30 @@ namespace SMLoggerFree.ViewModels
             int validIndex = 0;
             if (item.Key != 0)
             {
-              foreach (string testval in lines)
+              foreach (string line in lines)
               {
-                string[] tmpSplish = testval.Split(';');
+                string[] values = line.Split(';');
                 try
                 {
                   // The parsing rules are identical to the first file's loader: full-precision
                   // timestamps first, then minute-resolution with a monotonic-X filter.
-                  item.Value.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.ParseExact(tmpSplish[0], "dd.MM.yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)), Convert.ToDouble(tmpSplish[item.Key])));
+                  item.Value.Add(new DataPoint(DateTimeAxis.ToDouble(DateTime.ParseExact(values[0], "dd.MM.yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)), Convert.ToDouble(values[item.Key])));
                   validIndex++;
                 }
                 catch (Exception)
                 {
-                  double timeDifferent = DateTimeAxis.ToDouble(DateTime.ParseExact(tmpSplish[0], "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
+                  double time = DateTimeAxis.ToDouble(DateTime.ParseExact(values[0], "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture));
                   if (validIndex != 0)
                   {
-                    DataPoint tmp = item.Value[validIndex - 1];
-                    if (timeDifferent != item.Value[validIndex - 1].X && timeDifferent > item.Value[validIndex - 1].X)
+                    if (time != item.Value[validIndex - 1].X && time > item.Value[validIndex - 1].X)
                     {
-                      item.Value.Add(new DataPoint(timeDifferent, Convert.ToDouble(tmpSplish[item.Key])));
+                      item.Value.Add(new DataPoint(time, Convert.ToDouble(values[item.Key])));
                       validIndex++;
                     }
                   }
                   else
                   {
-                    item.Value.Add(new DataPoint(timeDifferent, Convert.ToDouble(tmpSplish[item.Key])));
+                    item.Value.Add(new DataPoint(time, Convert.ToDouble(values[item.Key])));
                     validIndex++;
                   }
                 }
