@@ -2021,10 +2021,10 @@ namespace SMLoggerFree.ViewModels
           return;
         }
         
-        // test is the collection that actually accumulates points. DataPointsTranslation is
+        // tracePoints is the collection that actually accumulates points. DataPointsTranslation is
         // repointed at it on every tick, so the empty collection created above is discarded after
         // the first sample.
-        ObservableCollection<DataPoint> test = new ObservableCollection<DataPoint>();
+        ObservableCollection<DataPoint> tracePoints = new ObservableCollection<DataPoint>();
         // If no parameter has the selected name, Find returns null, the next line throws, and the
         // outer catch reports the chart error.
         ModBusParameter tracableData = targetDevice.parameters.Find(x => x.name == SelectedParameter);
@@ -2055,8 +2055,8 @@ namespace SMLoggerFree.ViewModels
               // collection.
               Application.Current.Dispatcher.Invoke(() =>
               {
-                test.Add(new DataPoint(DateTimeAxis.ToDouble(time), Convert.ToDouble(tracableData.stringValue)));
-                DataPointsTranslation = test;
+                tracePoints.Add(new DataPoint(DateTimeAxis.ToDouble(time), Convert.ToDouble(tracableData.stringValue)));
+                DataPointsTranslation = tracePoints;
 
                 OnPropertyChanged2("DataPointsTranslation");
               });
@@ -2091,9 +2091,8 @@ namespace SMLoggerFree.ViewModels
           IsTraceActive = false;
         });
       }
-      catch (Exception exp)
+      catch (Exception)
       {
-        String mess = exp.Message;
         MessageBox.Show("Произошла ошибка при создании графика трансляции!", "Ошибка");
       }
     }
