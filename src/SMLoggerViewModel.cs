@@ -887,7 +887,7 @@ namespace SMLoggerFree.ViewModels
     /// Each device's logFileName must be unique, because devices would otherwise share a log file.
     /// Returns true only when no value occurs twice. Two null names count as a duplicate.
     /// </summary>
-    private bool IsAnyLogPrefixSameCheck()
+    private bool AreLogPrefixesUnique()
     {
       List<string> prefixes = new List<string>();
       foreach (ModBusDevice device in DeviceCollection.devices)
@@ -914,7 +914,7 @@ namespace SMLoggerFree.ViewModels
       // is marshalled back through the dispatcher by the helpers it calls.
       await Task.Run(() =>
       {
-        if (IsAnyLogPrefixSameCheck())
+        if (AreLogPrefixesUnique())
         {
           if (!isDataCollecting)
           {
