@@ -1828,10 +1828,10 @@ namespace SMLoggerFree.ViewModels
           using (StreamReader r = new StreamReader(DataSetFileNameSecond, Encoding.Default))
           {
             string[] splittedLine = r.ReadLine().Split(';');
-            int numIndex = Array.IndexOf(splittedLine, "date/time");
+            int dateTimeIndex = Array.IndexOf(splittedLine, "date/time");
             // The "date/time" column is removed from the choices. If it is absent, IndexOf returns
             // −1 and nothing is removed.
-            splittedLine = splittedLine.Where((val, idx) => idx != numIndex).ToArray();
+            splittedLine = splittedLine.Where((val, idx) => idx != dateTimeIndex).ToArray();
             foreach (var item in splittedLine)
             {
               DeviceParametersForFileTracingSecond.Add(item);
@@ -1861,8 +1861,8 @@ namespace SMLoggerFree.ViewModels
           using (StreamReader r = new StreamReader(DataSetFileName, Encoding.Default))
           {
             string[] splittedLine = r.ReadLine().Split(';');
-            int numIndex = Array.IndexOf(splittedLine, "date/time");
-            splittedLine = splittedLine.Where((val, idx) => idx != numIndex).ToArray();
+            int dateTimeIndex = Array.IndexOf(splittedLine, "date/time");
+            splittedLine = splittedLine.Where((val, idx) => idx != dateTimeIndex).ToArray();
             foreach (var item in splittedLine)
             {
               DeviceParametersForFileTracing.Add(item);
@@ -2133,11 +2133,11 @@ namespace SMLoggerFree.ViewModels
       {
         DeviceParameters.Clear();
         // If no device has the selected name, the list stays empty.
-        var tmpDevice = DeviceCollection.devices.FirstOrDefault(x => x.name == SelectedDevice);
+        var device = DeviceCollection.devices.FirstOrDefault(x => x.name == SelectedDevice);
 
-        if (tmpDevice == null)
+        if (device == null)
           return;
-        foreach (var item in tmpDevice.parameters)
+        foreach (var item in device.parameters)
         {
           if (!DeviceParameters.Contains(item.name))
           {
@@ -2209,18 +2209,18 @@ namespace SMLoggerFree.ViewModels
       {
         try
         {
-          ObservableCollection<string> _ports = new ObservableCollection<string>(ComPortCommunication.getPorts());
+          ObservableCollection<string> ports = new ObservableCollection<string>(ComPortCommunication.getPorts());
 
           foreach (ModBusDevice item in DeviceCollection.devices)
           {
             string portName = "";
-            if (_ports.Contains(item.comPortName))
+            if (ports.Contains(item.comPortName))
             {
               portName = item.comPortName;
 
             }
             item.activeComPorts.Clear();
-            foreach (string port in _ports)
+            foreach (string port in ports)
             {
               item.activeComPorts.Add(port);
             }
@@ -2468,11 +2468,11 @@ namespace SMLoggerFree.ViewModels
     {
       // One worksheet is created per report type name, in the list's order.
       allSheets = new List<WorkSheet>();
-      WorkBook Workbook = WorkBook.Create(ExcelFileFormat.XLSX);
+      WorkBook workbook = WorkBook.Create(ExcelFileFormat.XLSX);
 
       foreach (var item in ConfigForReport.ReportTypesList)
       {
-        allSheets.Add(Workbook.CreateWorkSheet(item));
+        allSheets.Add(workbook.CreateWorkSheet(item));
       }
 
       // Failures while filling the sheets are reported but do not stop the save, so a partially
@@ -2488,7 +2488,7 @@ namespace SMLoggerFree.ViewModels
       }
       try
       {
-        Workbook.SaveAs(path);
+        workbook.SaveAs(path);
         LogToLogPanel("Данные о журнале событий выгружены в " + path);
 
       }
