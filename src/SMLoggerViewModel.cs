@@ -1771,10 +1771,10 @@ namespace SMLoggerFree.ViewModels
 
       // The first point of the first series is read only when that series has one.
       if (points[0].Value.Count != 0)
+      {
         MinValueForFile = points[0].Value[0];
-      
-      if (points[0].Value.Count != 0)
-          DataPoints = points[0].Value;
+        DataPoints = points[0].Value;
+      }
       // points[1] always exists, because every points list built by the callers has at least two
       // entries.
       if (points[1].Value.Count != 0)
@@ -1795,10 +1795,10 @@ namespace SMLoggerFree.ViewModels
 
       // This has the same order dependency as the primary chart's loader.
       if (points[0].Value.Count != 0)
+      {
         MinValueForFileSecond = points[0].Value[0];
-      
-      if (points[0].Value.Count != 0)
-          DataPointsFour = points[0].Value;
+        DataPointsFour = points[0].Value;
+      }
       if (points[1].Value.Count != 0)
           DataPointsFive = points[1].Value;
 
